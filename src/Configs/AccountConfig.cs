@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using ProjectLegolas.XAdapter.Entities;
 
@@ -30,6 +31,9 @@ public class AccountConfig : IEntityTypeConfiguration<AccountEntity> {
         builder.HasIndex(x => new { x.Serial, x.ExternalId, x.IsDeleted });
         builder.HasIndex(x => new { x.Serial, x.ParentId, x.IsDeleted });
         builder.HasIndex(x => new { x.Serial, x.ParentId, x.Name, x.IsDeleted });
+
+        // The database numbers rows on insert; an update never writes Serial.
+        builder.Property(x => x.Serial).ValueGeneratedOnAdd().Metadata.SetAfterSaveBehavior(PropertySaveBehavior.Ignore);
 
         // jsonb is a PostgreSQL column type; these mappings tie the table to a PostgreSQL
         // provider.

@@ -1,5 +1,3 @@
-using Melrinix.X.Common.Core.DTOs.Queries;
-using Melrinix.X.Common.Core.Extensions;
 using Melrinix.X.Common.Infrastructure.EFCoreAdapter.Repositories;
 using Melrinix.X.Common.Infrastructure.Extensions;
 
