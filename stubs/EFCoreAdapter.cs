@@ -17,7 +17,7 @@ public class EFCoreDataAccessor(DbContext context) : IDataAccessor {
         new DataQuery<TEntity, TKey>(context);
 }
 
-internal class DataQuery<TEntity, TKey>(DbContext context) : IDataQuery<TEntity, TKey>, IAsyncEnumerable<TEntity>
+internal class DataQuery<TEntity, TKey>(DbContext context) : IDataQuery<TEntity, TKey>
     where TEntity : class {
     private readonly DbSet<TEntity> set = context.Set<TEntity>();
     private IQueryable<TEntity> Query => set;
@@ -27,8 +27,6 @@ internal class DataQuery<TEntity, TKey>(DbContext context) : IDataQuery<TEntity,
     public IQueryProvider Provider => Query.Provider;
     public IEnumerator<TEntity> GetEnumerator() => Query.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    public IAsyncEnumerator<TEntity> GetAsyncEnumerator(CancellationToken cancellationToken = default) =>
-        set.AsAsyncEnumerable().GetAsyncEnumerator(cancellationToken);
 
     public void Add(TEntity entity) => set.Add(entity);
     public Task AddAsync(TEntity entity) => set.AddAsync(entity).AsTask();
