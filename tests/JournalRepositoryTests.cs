@@ -33,8 +33,7 @@ public class JournalRepositoryTests {
         using (var db = Db.Open()) {
             var journal = new JournalRepository(new EFCoreDataAccessor(db), (ITransactionRepository)store);
             Assert.Equal(2, journal.GetOfTransaction(first.Id).Length);
-            Assert.All(await journal.GetOfTransactionAsync(second.Id), x => Assert.Equal(second.Id, x.TransactionId));
-            Assert.Single(await journal.GetOfTransactionAsync(second.Id));
+            Assert.Equal(second.Id, Assert.Single(await journal.GetOfTransactionAsync(second.Id)).TransactionId);
             Assert.Empty(journal.GetOfTransaction(Guid.NewGuid()));
             Assert.Empty(await journal.GetOfTransactionAsync(Guid.NewGuid()));
         }
