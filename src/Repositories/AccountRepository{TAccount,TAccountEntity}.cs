@@ -150,12 +150,11 @@ public class AccountRepository<TAccount, TAccountEntity>
   #region Explicit Implementation of IAccountRepository
 
   TAccount? IAccountRepository<TAccount>.Find(Guid id) {
-    AccountEntity? account =
+    return
       DataAccessor
       .GetDataQuery<TAccountEntity, Guid>()
-      .FirstOrDefault(x => x.Id == id);
-
-    return account?.ToModel<TAccount>();
+      .FirstOrDefault(x => x.Id == id)
+      ?.ToModel<TAccount>();
   }
 
   /// <summary>
@@ -167,11 +166,7 @@ public class AccountRepository<TAccount, TAccountEntity>
       DataAccessor
       .GetDataQuery<TAccountEntity, Guid>()
       .FirstOrDefaultAsync(x => x.Id == id)
-      .ContinueWith(x => {
-        AccountEntity? account = x.Result;
-
-        return account?.ToModel<TAccount>();
-      });
+      .ContinueWith(x => x.Result?.ToModel<TAccount>());
   }
   #endregion
 
