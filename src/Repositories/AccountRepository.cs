@@ -312,9 +312,9 @@ public class AccountRepository : IAccountRepository
 
         // A query that derives from GetAccountsQuery does its own filtering, so none of the
         // property filters below are applied to it.
-        if (query is GetAccountsQuery<E.AccountEntity, M.Account> q1)
+        if (query is GetAccountsQuery<E.AccountEntity, M.Account> concreteQuery)
         {
-            return q1.GetFiltered(q);
+            return concreteQuery.GetFiltered(q);
         }
 
         if (query.Ids != null)
@@ -368,9 +368,9 @@ public class AccountRepository : IAccountRepository
         IGetAccountsQuery<M.Account> query,
         IQueryable<E.AccountEntity> queryable)
     {
-        if (query is GetAccountsQuery<E.AccountEntity, M.Account> q1)
+        if (query is GetAccountsQuery<E.AccountEntity, M.Account> concreteQuery)
         {
-            return q1.GetSorted(queryable);
+            return concreteQuery.GetSorted(queryable);
         }
 
         // The default order is by Serial, which gives Skip/Take a stable order. Without an
@@ -382,9 +382,9 @@ public class AccountRepository : IAccountRepository
         IGetAccountsQuery<M.Account> query,
         IQueryable<E.AccountEntity> queryable)
     {
-        if (query is GetAccountsQuery<E.AccountEntity, M.Account> q1)
+        if (query is GetAccountsQuery<E.AccountEntity, M.Account> concreteQuery)
         {
-            return q1.GetSkipped(queryable);
+            return concreteQuery.GetSkipped(queryable);
         }
 
         // Offset and Limit are passed through unchanged, so any range rules for them come from the
